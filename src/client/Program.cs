@@ -105,7 +105,7 @@ namespace OscillatingClient
                 {
                     for (int iY = -1; iY <= 1; iY++)
                     {
-                        if (predefY + iY >= 0 && predefY + iY <= Width)
+                        if (predefY + iY >= 0 && predefY + iY <= Width && (iX != 0 || iY != 0))
                         {
                             joueurs[1] = new Coordinate() { X = (byte)(predefX + iX), Y = (byte)(predefY + iY) };
                             break;
