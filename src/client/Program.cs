@@ -49,7 +49,7 @@ namespace OscillatingClient
 
             /* Connexion */
             Console.WriteLine("Connexion en cours");
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket socket = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             socket.Connect(ipe);
 
             /* Presentation */
@@ -101,11 +101,11 @@ namespace OscillatingClient
 
             for (int iX = -1; iX <= 1; iX++)
             {
-                if (predefX + iX >= 0 && predefX + iX <= Height)
+                if (predefX + iX >= 0 && predefX + iX <= Width)
                 {
                     for (int iY = -1; iY <= 1; iY++)
                     {
-                        if (predefY + iY >= 0 && predefY + iY <= Width && (iX != 0 || iY != 0))
+                        if (predefY + iY >= 0 && predefY + iY <= Height && (iX != 0 || iY != 0))
                         {
                             joueurs[1] = new Coordinate() { X = (byte)(predefX + iX), Y = (byte)(predefY + iY) };
                             break;

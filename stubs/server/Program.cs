@@ -39,10 +39,10 @@ namespace Server
             Lire(socket, 3);
             Console.WriteLine("Nom: " + Encoding.ASCII.GetString(Lire(socket, Lire(socket, 1)[0])));
 
-            /* Grille 5 x 5 : le premier octet borne y, le second borne x */
+            /* Grille 10 x 5 : le premier octet est la largeur (x), le second la hauteur (y) */
             List<byte> envoi = new List<byte>();
             envoi.AddRange(Encoding.ASCII.GetBytes("SET"));
-            envoi.AddRange(new byte[] { 5, 5 });
+            envoi.AddRange(new byte[] { 10, 5 });
             envoi.AddRange(Encoding.ASCII.GetBytes("HUM"));
             envoi.AddRange(new byte[] { 2, 4, 0, 0, 4 });
             envoi.AddRange(Encoding.ASCII.GetBytes("HME"));
