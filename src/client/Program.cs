@@ -82,7 +82,7 @@ namespace OscillatingClient
             
 
             /* Choix cellules */
-            Coordinate[] joueurs = new Coordinate[2];
+            Coordinate[] cellules = new Coordinate[2];
 
             while (socket.Available < 5) { System.Threading.Thread.Sleep(100); }
             socket.Receive(buffer, 5, SocketFlags.Partial);
@@ -90,7 +90,7 @@ namespace OscillatingClient
             if (Encoding.ASCII.GetString(buffer, 0, 3) != "HME")
                 throw new Exception("Erreur, attendu: HME");
 
-            joueurs[0] = new Coordinate()
+            cellules[0] = new Coordinate()
             {
                 X = buffer[3],
                 Y = buffer[4]
@@ -107,12 +107,12 @@ namespace OscillatingClient
                     {
                         if (predefY + iY >= 0 && predefY + iY <= Height && (iX != 0 || iY != 0))
                         {
-                            joueurs[1] = new Coordinate() { X = (byte)(predefX + iX), Y = (byte)(predefY + iY) };
+                            cellules[1] = new Coordinate() { X = (byte)(predefX + iX), Y = (byte)(predefY + iY) };
                             break;
                         }
                     }
 
-                    if (joueurs[1] != null) break;
+                    if (cellules[1] != null) break;
                 }
             }
 
@@ -151,7 +151,7 @@ namespace OscillatingClient
 
 
                 System.Threading.Thread.Sleep(2000);
-                socket.Send(Move(joueurs[tour % 2], joueurs[(tour + 1) % 2]));
+                socket.Send(Move(cellules[tour % 2], cellules[(tour + 1) % 2]));
                 tour++;
             }
         }
